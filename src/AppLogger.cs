@@ -8,6 +8,7 @@ internal static class AppLogger
 
     public static void Write(string message)
     {
+        Append("ui.log", $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} {message}");
     }
 
     /// <summary>
@@ -16,12 +17,17 @@ internal static class AppLogger
     /// </summary>
     public static void WriteTrayMenuRows(string row1, string row2, string row3, string row4)
     {
+        Append("tray.log", FormatTrayMenuLine(DateTimeOffset.Now, row1, row2, row3, row4));
+    }
+
+    private static void Append(string fileName, string text)
+    {
         try
         {
             string logsDir = RuntimePaths.LogsDirectory();
             Directory.CreateDirectory(logsDir);
-            string logPath = Path.Combine(logsDir, "tray.log");
-            string line = FormatTrayMenuLine(DateTimeOffset.Now, row1, row2, row3, row4) + Environment.NewLine;
+            string logPath = Path.Combine(logsDir, fileName);
+            string line = text + Environment.NewLine;
             // The lock keeps lines from concurrent callers whole within this process.
             lock (Sync)
             {
@@ -44,7 +50,7 @@ internal static class AppLogger
     private static string EscapeRow(string value)
     {
         return value
-            .Replace("\r", " ", StringComparison.Ordinal)
-            .Replace("\n", " ", StringComparison.Ordinal);
+            .Replace("\r", " ")
+            .Replace("\n", " ");
     }
 }

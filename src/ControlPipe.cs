@@ -369,12 +369,12 @@ internal sealed class ControlPipeClient
             AppLogger.Write($"control command start command=\"{command}\" pipe=\"{pipeName}\"");
         }
 
-        await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         // The connect attempt gives up after 1500 ms, so a stopped service surfaces as a timeout
         // exception to the caller instead of hanging the UI.
         await pipe.ConnectAsync(1500, cancellationToken).ConfigureAwait(false);
-        await using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
-        using var reader = new StreamReader(pipe, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true, leaveOpen: true);
+        using var writer = new StreamWriter(pipe, new UTF8Encoding(false), bufferSize: 1024, leaveOpen: true) { AutoFlush = true };
+        using var reader = new StreamReader(pipe, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true, bufferSize: 1024, leaveOpen: true);
         string request = JsonSerializer.Serialize(requestValues);
         // The protocol is one JSON object per line in each direction, which is why AutoFlush is on
         // and the reply is read with ReadLineAsync.

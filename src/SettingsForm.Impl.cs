@@ -257,7 +257,7 @@ internal sealed partial class SettingsForm : ThemedForm
 
     private static List<string> SplitRuleValues(string value)
     {
-        return Enumerable.ToList(value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        return value.Split(',').Select(item => item.Trim()).Where(item => item.Length > 0).ToList();
     }
 
     private static ExclusionRuleInfo CloneExclusionRule(ExclusionRuleInfo rule)
@@ -396,7 +396,7 @@ internal sealed partial class SettingsForm : ThemedForm
 
     private static List<string> SplitTraffic2CellValues(string value)
     {
-        return Enumerable.ToList(value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        return value.Split(',').Select(item => item.Trim()).Where(item => item.Length > 0).ToList();
     }
 
     private static string ValueAt(IReadOnlyList<string> row, int index)

@@ -416,8 +416,8 @@ internal sealed partial class SettingsForm : ThemedForm
     /// The server can only be switched while the tunnel is fully closed, or while it is open with
     /// live switching allowed. Any other state, such as one in transition, disables it.
     /// </summary>
-    internal static bool ShouldEnableServerSelector(string tunnelState, bool liveChangeAllowed)
-        => tunnelState == "closed" || (liveChangeAllowed && tunnelState == "open");
+    internal static bool ShouldEnableServerSelector(string tunnelState, bool allowLiveChange)
+        => tunnelState == "closed" || (allowLiveChange && tunnelState == "open");
 
     internal static bool ShouldEnableLiveServerChangeCheckBox(string tunnelState)
         => tunnelState == "closed" || tunnelState == "open";

@@ -1,4 +1,3 @@
-using Jalvirio.Execution;
 using System.Runtime.InteropServices;
 
 namespace Jalvirio.UI;
