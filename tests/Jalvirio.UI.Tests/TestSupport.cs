@@ -19,39 +19,37 @@ internal static class Ui
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
     }
 
+    private static readonly Lazy<SynchronizationContext> UiContext = new(StartUiThread);
+
+    /// <summary>
+    /// Mono's Windows Forms keeps one message loop working per process, so every test body runs
+    /// on the same UI thread, one after another; the forms a body leaves open are closed after it.
+    /// </summary>
     public static void Run(Func<Task> body, int timeoutSeconds = 90)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        UiContext.Value.Post(async _ =>
         {
-            var context = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(context);
-            var loop = new ApplicationContext();
-            context.Post(async _ =>
+            try
             {
-                try
+                await body();
+            }
+            catch (Exception exception)
+            {
+                failure = exception;
+            }
+            finally
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
-                    await body();
+                    form.Dispose();
                 }
-                catch (Exception exception)
-                {
-                    failure = exception;
-                }
-                finally
-                {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        form.Dispose();
-                    }
 
-                    loop.ExitThread();
-                }
-            }, null);
-            Application.Run(loop);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        if (!thread.Join(TimeSpan.FromSeconds(timeoutSeconds)))
+                done.Set();
+            }
+        }, null);
+        if (!done.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
         {
             throw new TimeoutException("UI test did not finish in time.");
         }
@@ -60,6 +58,26 @@ internal static class Ui
         {
             throw new Exception("UI test failed: " + failure.Message, failure);
         }
+    }
+
+    private static SynchronizationContext StartUiThread()
+    {
+        SynchronizationContext? context = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.Set();
+            Application.Run(new ApplicationContext());
+        })
+        {
+            IsBackground = true
+        };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return context!;
     }
 
     /// <summary>
