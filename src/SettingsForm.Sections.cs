@@ -36,7 +36,9 @@ sealed partial class SettingsForm
 
         public override Size GetPreferredSize(Size proposedSize)
         {
-            return new Size(TextWidth(Text), Font.Height);
+            // The measured height keeps the descenders, which Font.Height may cut off.
+            var size = TextRenderer.MeasureText(Text, Font, Size.Empty, SegmentFormat);
+            return new Size(size.Width, Math.Max(Font.Height, size.Height));
         }
 
         protected override void OnFontChanged(EventArgs e)
