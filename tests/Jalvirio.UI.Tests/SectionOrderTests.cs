@@ -11,49 +11,58 @@ public class SectionOrderTests
         Ui.Run(async () =>
         {
             var form = new SettingsForm(service.Client());
-            form.Show();
-            var rulesTab = Ui.Find<TabPage>(form, page => page.Text == SettingsForm.ExclusionsTabTitle);
-            ((TabControl)rulesTab.Parent!).SelectedTab = rulesTab;
-            var schemesPage = Ui.Find<TabPage>(form, page => page.Text == "Схемы маршрутизации");
-            var schemes = Ui.Find<ThemedTable>(schemesPage, _ => true);
-            await Ui.WaitFor(() =>
+            // Closing, unlike the disposal after the test, takes the message filter off the shared
+            // UI thread even when an assertion fails while order editing is on.
+            try
             {
-                var found = false;
-                schemes.SelectRows(row => !found && (found = row.Tag is RoutingSchemeInfo { ReadOnly: false }));
-                return schemes.SelectedRow is not null;
-            }, "a writable scheme");
-            var scheme = (RoutingSchemeInfo)schemes.SelectedRow!.Tag!;
-            Ui.ClickButton(schemesPage, "Изменить");
-            var toggle = Ui.Find<Button>(form, button => button.Text == "Изменить порядок");
-            var sections = Ui.AllControls(form).OfType<Panel>().Where(panel => panel.Tag is string).ToDictionary(panel => (string)panel.Tag);
-            await Ui.WaitFor(() => toggle.Visible && sections.Values.All(panel => panel.Width > 0), "scheme editor");
-            var grid = (TableLayoutPanel)sections["tunnel"].Parent!;
-            var before = sections.Keys.OrderBy(action => grid.GetColumn(sections[action])).ToList();
-            var expected = new[] { before[1], before[2], before[0] };
+                form.Show();
+                var rulesTab = Ui.Find<TabPage>(form, page => page.Text == SettingsForm.ExclusionsTabTitle);
+                ((TabControl)rulesTab.Parent!).SelectedTab = rulesTab;
+                var schemesPage = Ui.Find<TabPage>(form, page => page.Text == "Схемы маршрутизации");
+                var schemes = Ui.Find<ThemedTable>(schemesPage, _ => true);
+                await Ui.WaitFor(() =>
+                {
+                    var found = false;
+                    schemes.SelectRows(row => !found && (found = row.Tag is RoutingSchemeInfo { ReadOnly: false }));
+                    return schemes.SelectedRow is not null;
+                }, "a writable scheme");
+                var scheme = (RoutingSchemeInfo)schemes.SelectedRow!.Tag!;
+                Ui.ClickButton(schemesPage, "Изменить");
+                var toggle = Ui.Find<Button>(form, button => button.Text == "Изменить порядок");
+                var sections = Ui.AllControls(form).OfType<Panel>().Where(panel => panel.Tag is string).ToDictionary(panel => (string)panel.Tag);
+                await Ui.WaitFor(() => toggle.Visible && sections.Values.All(panel => panel.Width > 0), "scheme editor");
+                var grid = (TableLayoutPanel)sections["tunnel"].Parent!;
+                var before = sections.Keys.OrderBy(action => grid.GetColumn(sections[action])).ToList();
+                var expected = new[] { before[1], before[2], before[0] };
 
-            toggle.PerformClick();
-            // A real press, as the X server delivers it, on the rule list of the first section: only
-            // the application message filter turns a press there into a drag.
-            var first = sections[before[0]];
-            var last = sections[before[2]];
-            await XInput.Drag(first.PointToScreen(new Point(20, first.Height / 2)), last.PointToScreen(new Point(last.Width / 2, 40)));
-            Assert.Equal(expected, sections.Keys.OrderBy(action => grid.GetColumn(sections[action])));
+                toggle.PerformClick();
+                // A real press, as the X server delivers it, on the rule list of the first
+                // section: only the application message filter turns a press there into a drag.
+                var first = sections[before[0]];
+                var last = sections[before[2]];
+                await XInput.Drag(first.PointToScreen(new Point(20, first.Height / 2)), last.PointToScreen(new Point(last.Width / 2, 40)));
+                Assert.Equal(expected, sections.Keys.OrderBy(action => grid.GetColumn(sections[action])));
 
-            toggle.PerformClick();
-            Assert.True(first.Visible);
-            var line = Ui.AllControls(form).Single(control => control.Text.StartsWith("Порядок применения правил:", StringComparison.Ordinal));
-            Assert.Equal(SettingsForm.BuildExclusionPriorityTextForSelfTest(expected), line.Text);
+                toggle.PerformClick();
+                Assert.True(first.Visible);
+                var line = Ui.AllControls(form).Single(control => control.Text.StartsWith("Порядок применения правил:", StringComparison.Ordinal));
+                Assert.Equal(SettingsForm.BuildExclusionPriorityTextForSelfTest(expected), line.Text);
 
-            // Leaving order editing saves the order with the scheme (the routing part's save).
-            List<string> stored = [];
-            for (var attempt = 0; attempt < 40 && !stored.SequenceEqual(expected); attempt++)
-            {
-                await Task.Delay(250);
-                var response = await service.Client().GetRoutingSchemesAsync(CancellationToken.None);
-                stored = response.RoutingSchemes!.Single(saved => saved.Id == scheme.Id).RuleActionOrder;
+                // Leaving order editing saves the order with the scheme (the routing part's save).
+                List<string> stored = [];
+                for (var attempt = 0; attempt < 40 && !stored.SequenceEqual(expected); attempt++)
+                {
+                    await Task.Delay(250);
+                    var response = await service.Client().GetRoutingSchemesAsync(CancellationToken.None);
+                    stored = response.RoutingSchemes!.Single(saved => saved.Id == scheme.Id).RuleActionOrder;
+                }
+
+                Assert.Equal(expected, stored);
             }
-
-            Assert.Equal(expected, stored);
+            finally
+            {
+                form.Close();
+            }
         });
     }
 
