@@ -41,8 +41,11 @@ internal static class Ui
             }
             finally
             {
+                // Closing, not only disposing, lets each window run its FormClosed clean-up
+                // (timers, message filters) before the next test.
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
+                    form.Close();
                     form.Dispose();
                 }
 
