@@ -164,7 +164,7 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 		};
 		newSchemeNameBox = new ThemedTextBox
 		{
-			Dock = DockStyle.Fill
+			Dock = DockStyle.Fill, Text = BuildDefaultSchemeName(schemes)
 		};
 		existingSchemeButton = new ThemedRadioButton
 		{
