@@ -255,7 +255,7 @@ internal sealed partial class SettingsForm : ThemedForm
         return output;
     }
 
-    private static List<string> SplitRuleValues(string value)
+    internal static List<string> SplitRuleValues(string value)
     {
         return value.Split(',').Select(item => item.Trim()).Where(item => item.Length > 0).ToList();
     }
@@ -444,7 +444,7 @@ internal sealed partial class SettingsForm : ThemedForm
     /// Tokens that are not integers, or are zero or negative, are dropped. Example: "80, x, -1,
     /// 443" gives 80 and 443. There is no upper bound check.
     /// </summary>
-    private static List<int> SplitRulePorts(string value)
+    internal static List<int> SplitRulePorts(string value)
     {
         return Enumerable.ToList(Enumerable.Where(Enumerable.Select(SplitRuleValues(value), item =>
         {

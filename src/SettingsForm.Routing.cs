@@ -288,11 +288,4 @@ sealed partial class SettingsForm
     {
         return selectedIndexes.Count > 0 && selectedIndexes.All(index => index >= 0 && index < count - 1);
     }
-
-    /// <summary>
-    /// The rule editor reads its value lists with the same rules as ParseExclusionRules.
-    /// </summary>
-    internal static List<string> SplitRuleValuesForSelfTest(string value) => SplitRuleValues(value);
-
-    internal static List<int> SplitRulePortsForSelfTest(string value) => SplitRulePorts(value);
 }
