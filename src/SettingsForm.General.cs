@@ -30,8 +30,8 @@ sealed partial class SettingsForm
         => allowLiveChange ? TimeSpan.FromSeconds(90) : TimeSpan.FromSeconds(20);
 
     /// <summary>
-    /// Only a normal change is retried with a password: a live change has already prepared the
-    /// server, and asking for it there once more would prompt twice.
+    /// Only a normal change is retried with a password: a live change has prepared an unprepared
+    /// server beforehand, with its own prompt, so the user is not asked twice.
     /// </summary>
     internal static bool ShouldPrepareWithPasswordAfterServerSwitchFailure(bool allowLiveChange, ControlResponse response)
         => !allowLiveChange && TrayApplicationContext.IsPasswordRequiredPreparationResponse(response);
