@@ -217,6 +217,8 @@ internal sealed class StandInService : IDisposable
         }
 
         process.Dispose();
+        // A killed stand-in leaves its pipe's socket file behind.
+        File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + PipeName));
     }
 
     private static string RepositoryRoot([CallerFilePath] string sourcePath = "")
