@@ -268,25 +268,34 @@ internal sealed partial class SettingsForm : ThemedForm
 
     private void SaveStartWithWindows()
     {
+        SaveLocalPreference(startWithWindowsCheckBox, preferences => preferences.StartWithWindows, (preferences, value) => preferences.StartWithWindows = value, WindowsStartupManager.SetCurrentEditionEnabled, "windows startup");
+    }
+
+    /// <summary>
+    /// Saves one locally kept check box; applySaved acts on the saved value (for example the
+    /// startup entry) and fails like the save does.
+    /// </summary>
+    private void SaveLocalPreference(ThemedCheckBox checkBox, Func<UiPreferences, bool> read, Action<UiPreferences, bool> write, Action<bool> applySaved, string logName)
+    {
         if (applyingGeneralSettings)
         {
             return;
         }
 
-        startWithWindowsCheckBox.Enabled = false;
+        checkBox.Enabled = false;
         // The old value is kept so that, if saving or changing the startup entry fails, both the
         // stored preference and the checkbox can be restored.
         UiPreferences preferences = UiPreferencesStore.Load();
-        bool previousValue = preferences.StartWithWindows;
+        bool previousValue = read(preferences);
         try
         {
-            preferences.StartWithWindows = startWithWindowsCheckBox.Checked;
+            write(preferences, checkBox.Checked);
             UiPreferencesStore.Save(preferences);
-            WindowsStartupManager.SetCurrentEditionEnabled(preferences.StartWithWindows);
+            applySaved(read(preferences));
         }
         catch (Exception exception)
         {
-            preferences.StartWithWindows = previousValue;
+            write(preferences, previousValue);
             // The rollback save can fail as well; it is only logged, so the original error is
             // still the one shown to the user.
             try
@@ -295,7 +304,7 @@ internal sealed partial class SettingsForm : ThemedForm
             }
             catch (Exception rollbackException)
             {
-                AppLogger.Write("windows startup preference rollback failed message=\"" + rollbackException.Message + "\"");
+                AppLogger.Write(logName + " preference rollback failed message=\"" + rollbackException.Message + "\"");
             }
 
             // Resetting the checkbox would call this method again; the flag makes that call return
@@ -303,7 +312,7 @@ internal sealed partial class SettingsForm : ThemedForm
             applyingGeneralSettings = true;
             try
             {
-                startWithWindowsCheckBox.Checked = previousValue;
+                checkBox.Checked = previousValue;
             }
             finally
             {
@@ -314,7 +323,7 @@ internal sealed partial class SettingsForm : ThemedForm
         }
         finally
         {
-            startWithWindowsCheckBox.Enabled = true;
+            checkBox.Enabled = true;
         }
     }
 

@@ -214,53 +214,8 @@ sealed partial class SettingsForm
 
     private void SaveAddSecondLevelDomainsToRoutingRules()
     {
-        if (applyingGeneralSettings)
-        {
-            return;
-        }
-
-        addSecondLevelDomainsToRoutingRulesCheckBox.Enabled = false;
-        // The old value is kept so that a failed save can restore both the stored preference and
-        // the checkbox.
-        UiPreferences preferences = UiPreferencesStore.Load();
-        bool previousValue = preferences.AddSecondLevelDomainsToRoutingRules;
-        try
-        {
-            preferences.AddSecondLevelDomainsToRoutingRules = addSecondLevelDomainsToRoutingRulesCheckBox.Checked;
-            UiPreferencesStore.Save(preferences);
-        }
-        catch (Exception exception)
-        {
-            preferences.AddSecondLevelDomainsToRoutingRules = previousValue;
-            // The rollback save is only logged when it fails, so the original error is still the
-            // one shown to the user.
-            try
-            {
-                UiPreferencesStore.Save(preferences);
-            }
-            catch (Exception rollbackException)
-            {
-                AppLogger.Write("second-level domains preference rollback failed message=\"" + rollbackException.Message + "\"");
-            }
-
-            // Resetting the checkbox would call this method again; the flag makes that call return
-            // early.
-            applyingGeneralSettings = true;
-            try
-            {
-                addSecondLevelDomainsToRoutingRulesCheckBox.Checked = previousValue;
-            }
-            finally
-            {
-                applyingGeneralSettings = false;
-            }
-
-            ThemedMessageBox.Show(this, exception.Message, "Основное", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
-        finally
-        {
-            addSecondLevelDomainsToRoutingRulesCheckBox.Enabled = true;
-        }
+        // As the start-with-Windows box, without an entry to change after the save.
+        SaveLocalPreference(addSecondLevelDomainsToRoutingRulesCheckBox, preferences => preferences.AddSecondLevelDomainsToRoutingRules, (preferences, value) => preferences.AddSecondLevelDomainsToRoutingRules = value, _ => { }, "second-level domains");
     }
 
     private void ApplySettingsTheme(UiThemePalette palette)
