@@ -486,6 +486,9 @@ sealed partial class SettingsForm
         string action,
         int startScreenX)
     {
+        // A drag whose button-up never arrived (released outside the window) is ended first, so
+        // its outline is removed and its panel shown again.
+        FinishExclusionSectionDrag();
         draggedExclusionSectionAction = action;
         draggedExclusionSectionHeader = dragSource;
         draggedExclusionSectionPanel = FindExclusionSectionPanel(dragSource);

@@ -108,6 +108,13 @@ internal sealed class ThemedComboBox : ComboBox, IThemedControl
                 TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             using SolidBrush buttonFill = new(surfaceColor);
             graphics.FillRectangle(buttonFill, buttonRect);
+            using Pen border = new(palette.Border);
+            // An enabled box draws a divider in the gap between the text and the arrow button.
+            if (Enabled)
+            {
+                graphics.DrawLine(border, buttonRect.Left - 1, 1, buttonRect.Left - 1, Height - 2);
+            }
+
             // With a 17-pixel button at Width - 18, a 100-pixel box centres the arrow at x = 82 +
             // 8 = 90.
             int centerX = buttonRect.Left + (buttonRect.Width / 2);
@@ -119,7 +126,6 @@ internal sealed class ThemedComboBox : ComboBox, IThemedControl
                 new Point(centerX + 4, centerY - 2),
                 new Point(centerX, centerY + 3)
             ]);
-            using Pen border = new(palette.Border);
             graphics.DrawRectangle(border, 0, 0, Width - 1, Height - 1);
         }
     }

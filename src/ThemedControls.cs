@@ -522,6 +522,14 @@ internal sealed class ThemedList : Control, IThemedControl
         {
             next = items.Count - 1;
         }
+        else if (e.KeyCode == Keys.PageDown)
+        {
+            next = Math.Min(items.Count - 1, next + VisibleRowCount());
+        }
+        else if (e.KeyCode == Keys.PageUp)
+        {
+            next = Math.Max(0, next - VisibleRowCount());
+        }
 
         SelectIndex(next);
         base.OnKeyDown(e);
@@ -687,9 +695,9 @@ internal sealed class ThemedList : Control, IThemedControl
     private int ContentWidth()
     {
         using Graphics graphics = CreateGraphics();
-        // Never narrower than the control, and equal to Width when the list is empty. Each item
-        // adds ScrollSize to its measured text width. Every call measures every item.
-        return Math.Max(Width, items.Select(item => TextRenderer.MeasureText(graphics, ItemText(item), Font).Width + ScrollSize).DefaultIfEmpty(0).Max());
+        // Zero when the list is empty. Each item adds ScrollSize to its measured text width. Every
+        // call measures every item.
+        return items.Select(item => TextRenderer.MeasureText(graphics, ItemText(item), Font).Width + ScrollSize).DefaultIfEmpty(0).Max();
     }
 
     private void ClampScrollOffsets()
