@@ -199,7 +199,7 @@ internal sealed class ThemedListBox : ListBox, IThemedControl
         return listBox.BorderStyle;
     }
 
-    internal static System.Windows.Forms.SelectionMode SelectionModeForSelfTest()
+    internal static SelectionMode SelectionModeForSelfTest()
     {
         using ThemedListBox listBox = new();
         return listBox.SelectionMode;
@@ -681,8 +681,8 @@ internal sealed class ThemedList : Control, IThemedControl
             return -1;
         }
 
-        int item = verticalOffset + point.Y / RowHeight;
-        return item >= 0 && item < items.Count ? item : -1;
+        int index = verticalOffset + point.Y / RowHeight;
+        return index >= 0 && index < items.Count ? index : -1;
     }
 
     private int VisibleRowCount()

@@ -89,44 +89,44 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 		// normalized list.
 		sourceDomains = BuildDomains(domains, onlySecondLevelDomains: false);
 		selectedDomains = sourceDomains;
-		base.Text = title;
-		base.StartPosition = FormStartPosition.CenterParent;
-		base.FormBorderStyle = FormBorderStyle.FixedDialog;
-		base.MaximizeBox = false;
-		base.MinimizeBox = false;
+		Text = title;
+		StartPosition = FormStartPosition.CenterParent;
+		FormBorderStyle = FormBorderStyle.FixedDialog;
+		MaximizeBox = false;
+		MinimizeBox = false;
 		// The 30 extra pixels are for the second-level-domain option row; the public constructors
 		// always pass false, so the height is 610.
-		base.ClientSize = new Size(700, showOnlySecondLevelDomainsOption ? 640 : 610);
-		ThemedTableLayoutPanel themedTableLayoutPanel = new ThemedTableLayoutPanel
+		ClientSize = new Size(700, showOnlySecondLevelDomainsOption ? 640 : 610);
+		ThemedTableLayoutPanel layout = new ThemedTableLayoutPanel
 		{
 			Dock = DockStyle.Fill,
 			ColumnCount = 1,
 			RowCount = 10,
 			Padding = new Padding(12)
 		};
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 		// A zero-height spacer row; row 1 is skipped with row++ below so the table row indexes
 		// stay in line with these styles.
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 0f));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 0f));
+		layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.Percent, 50f));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 		domainsCheckBox = new ThemedCheckBox
 		{
 			AutoSize = true,
 			Text = "Домены:",
-			Checked = (sourceDomains.Count > 0),
-			Enabled = (sourceDomains.Count > 0)
+			Checked = sourceDomains.Count > 0,
+			Enabled = sourceDomains.Count > 0
 		};
 		domainsListBox = new ThemedList
 		{
 			Dock = DockStyle.Fill,
-			Enabled = (sourceDomains.Count > 0)
+			Enabled = sourceDomains.Count > 0
 		};
 		// Called after domainsListBox exists because it fills that list.
 		UpdateDomainItems();
@@ -135,22 +135,22 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 			AutoSize = true,
 			Text = "IPv4-адреса:",
 			Checked = ShouldCheckIPsByDefaultForSelfTest(includeIPsByDefault, ips.Count),
-			Enabled = (ips.Count > 0)
+			Enabled = ips.Count > 0
 		};
 		ipsListBox = new ThemedList
 		{
 			Dock = DockStyle.Fill,
-			Enabled = (ips.Count > 0)
+			Enabled = ips.Count > 0
 		};
-		ipsListBox.SetItems(ips.OrderBy((string ip) => ip, StringComparer.OrdinalIgnoreCase).Cast<object>().ToList());
+		ipsListBox.SetItems(ips.OrderBy(ip => ip, StringComparer.OrdinalIgnoreCase).Cast<object>().ToList());
 		int row = 0;
-		themedTableLayoutPanel.Controls.Add(domainsCheckBox, 0, row++);
+		layout.Controls.Add(domainsCheckBox, 0, row++);
 		// Skips the zero-height row 1.
 		row++;
-		themedTableLayoutPanel.Controls.Add(domainsListBox, 0, row++);
-		themedTableLayoutPanel.Controls.Add(ipsCheckBox, 0, row++);
-		themedTableLayoutPanel.Controls.Add(ipsListBox, 0, row++);
-		themedTableLayoutPanel.Controls.Add(new ThemedLabel
+		layout.Controls.Add(domainsListBox, 0, row++);
+		layout.Controls.Add(ipsCheckBox, 0, row++);
+		layout.Controls.Add(ipsListBox, 0, row++);
+		layout.Controls.Add(new ThemedLabel
 		{
 			AutoSize = true,
 			Margin = new Padding(0, 10, 0, 4),
@@ -188,8 +188,8 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 			existingSchemeButton.Enabled = false;
 			existingSchemeCombo.Enabled = false;
 		}
-		themedTableLayoutPanel.Controls.Add(CreateSchemeRows(), 0, row++);
-		themedTableLayoutPanel.Controls.Add(new ThemedLabel
+		layout.Controls.Add(CreateSchemeRows(), 0, row++);
+		layout.Controls.Add(new ThemedLabel
 		{
 			AutoSize = true,
 			Margin = new Padding(0, 10, 0, 4),
@@ -224,7 +224,7 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 			Dock = DockStyle.Fill
 		};
 		// Fills with an empty list, so the combo starts empty and the existing-rule option starts
-		// disabled; real rules come from UpdateSchemeRules at the end of the constructor.
+		// disabled; real rules come once an existing scheme is chosen.
 		FillExistingRuleCombo(Array.Empty<ExclusionRuleInfo>());
 		if (HasSelectableRule(existingRuleCombo))
 		{
@@ -235,85 +235,55 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 			existingRuleButton.Enabled = false;
 			existingRuleCombo.Enabled = false;
 		}
-		themedTableLayoutPanel.Controls.Add(CreateTargetRows(), 0, row++);
+		layout.Controls.Add(CreateTargetRows(), 0, row++);
 		addButton = new ThemedButton
 		{
 			Text = "Добавить",
 			Width = 100,
 			DialogResult = DialogResult.OK
 		};
-		ThemedButton value = new ThemedButton
+		ThemedButton cancelButton = new ThemedButton
 		{
 			Text = "Отмена",
 			Width = 90,
 			DialogResult = DialogResult.Cancel
 		};
-		ThemedFlowLayoutPanel themedFlowLayoutPanel = new ThemedFlowLayoutPanel
+		ThemedFlowLayoutPanel buttonPanel = new ThemedFlowLayoutPanel
 		{
 			AutoSize = true,
 			Anchor = AnchorStyles.None,
 			FlowDirection = FlowDirection.LeftToRight
 		};
-		themedFlowLayoutPanel.Controls.Add(addButton);
-		themedFlowLayoutPanel.Controls.Add(value);
-		themedTableLayoutPanel.Controls.Add(themedFlowLayoutPanel, 0, row);
+		buttonPanel.Controls.Add(addButton);
+		buttonPanel.Controls.Add(cancelButton);
+		layout.Controls.Add(buttonPanel, 0, row);
 		// Handlers are attached only after every control exists, because UpdateState reads all of
 		// them.
-		domainsCheckBox.CheckedChanged += delegate
-		{
-			UpdateState();
-		};
-		ipsCheckBox.CheckedChanged += delegate
-		{
-			UpdateState();
-		};
-		newSchemeButton.CheckedChanged += delegate
-		{
-			UpdateState();
-		};
-		existingSchemeButton.CheckedChanged += delegate
-		{
-			UpdateState();
-		};
-		newSchemeNameBox.TextChanged += delegate
-		{
-			UpdateState();
-		};
+		domainsCheckBox.CheckedChanged += (_, _) => UpdateState();
+		ipsCheckBox.CheckedChanged += (_, _) => UpdateState();
+		newSchemeButton.CheckedChanged += (_, _) => UpdateState();
+		existingSchemeButton.CheckedChanged += (_, _) => UpdateState();
+		newSchemeNameBox.TextChanged += (_, _) => UpdateState();
 		// Changing the scheme rebuilds the rule list instead of just refreshing state.
-		existingSchemeCombo.SelectedIndexChanged += delegate
-		{
-			UpdateSchemeRules();
-		};
-		newRuleButton.CheckedChanged += delegate
-		{
-			UpdateState();
-		};
-		existingRuleButton.CheckedChanged += delegate
-		{
-			UpdateState();
-		};
-		newRuleNameBox.TextChanged += delegate
-		{
-			UpdateState();
-		};
-		existingRuleCombo.SelectedIndexChanged += delegate
-		{
-			HandleExistingRuleSelectionChanged();
-		};
-		base.AcceptButton = addButton;
-		base.CancelButton = value;
-		base.Controls.Add(themedTableLayoutPanel);
+		existingSchemeCombo.SelectedIndexChanged += (_, _) => UpdateSchemeRules();
+		newRuleButton.CheckedChanged += (_, _) => UpdateState();
+		existingRuleButton.CheckedChanged += (_, _) => UpdateState();
+		newRuleNameBox.TextChanged += (_, _) => UpdateState();
+		existingRuleCombo.SelectedIndexChanged += (_, _) => HandleExistingRuleSelectionChanged();
+		AcceptButton = addButton;
+		CancelButton = cancelButton;
+		Controls.Add(layout);
 		// An explicit palette wins; otherwise the theme comes from the saved user preferences.
 		ThemedWindow.Apply(this, palette ?? UiThemes.Get(UiPreferencesStore.Load().Theme));
-		// The rule combo is filled for the first scheme and the Add state is set only after the
-		// theme is applied and all controls are in place.
+		// The rule controls and the Add state are set only after the theme is applied and all
+		// controls are in place.
 		UpdateSchemeRules();
 		UpdateState();
 	}
 
 	internal static IReadOnlyList<string> BuildActionValuesForSelfTest()
 	{
-		return new string[3] { "В туннель", "Напрямую", "Блокировать" };
+		return new[] { "В туннель", "Напрямую", "Блокировать" };
 	}
 
 	internal static bool ShouldCheckIPsByDefaultForSelfTest(bool includeIPsByDefault, int ipCount)
@@ -333,18 +303,17 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 	private void UpdateDomainItems()
 	{
 		selectedDomains = sourceDomains;
-		domainsListBox.SetItems(selectedDomains.OrderBy((string domain) => domain, StringComparer.OrdinalIgnoreCase).Cast<object>().ToList());
+		domainsListBox.SetItems(selectedDomains.OrderBy(domain => domain, StringComparer.OrdinalIgnoreCase).Cast<object>().ToList());
 	}
 
 	internal static IReadOnlyList<string> BuildExistingRuleItemsForSelfTest(IReadOnlyList<ExclusionRuleInfo> rules)
 	{
-		return (from item in BuildExistingRuleItems(rules)
-			select item.ToString() ?? string.Empty).ToList();
+		return BuildExistingRuleItems(rules).Select(item => item.ToString() ?? string.Empty).ToList();
 	}
 
 	internal static bool IsExistingRuleItemSelectableForSelfTest(string itemText)
 	{
-		return BuildExistingRuleItems(new ExclusionRuleInfo[3]
+		return BuildExistingRuleItems(new[]
 		{
 			new ExclusionRuleInfo
 			{
@@ -364,7 +333,7 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 				Name = "Block",
 				Action = "block"
 			}
-		}).First((object item) => item.ToString() == itemText) is RuleItem;
+		}).First(item => item.ToString() == itemText) is RuleItem;
 	}
 
 	internal static bool ShouldEnableAddForSelfTest(bool includeDomains, bool includeIPs, bool useNewRule, string newRuleName, bool existingRuleSelected)
@@ -400,11 +369,11 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 	/// </summary>
 	internal static string BuildRuleTargetStateForSelfTest(IReadOnlyList<RoutingSchemeInfo> schemes, bool useNewScheme)
 	{
-		using Traffic2RoutingRuleTargetForm traffic2RoutingRuleTargetForm = new Traffic2RoutingRuleTargetForm(schemes, new string[1] { "example.com" }, new string[1] { "198.51.100.10" }, UiThemes.Dark);
-		traffic2RoutingRuleTargetForm.newSchemeButton.Checked = useNewScheme;
-		traffic2RoutingRuleTargetForm.existingSchemeButton.Checked = !useNewScheme;
-		traffic2RoutingRuleTargetForm.UpdateState();
-		return $"ExistingRuleItems={traffic2RoutingRuleTargetForm.existingRuleCombo.Items.Count}|SelectedRuleText={traffic2RoutingRuleTargetForm.existingRuleCombo.Text}|ExistingRuleEnabled={traffic2RoutingRuleTargetForm.existingRuleCombo.Enabled}";
+		using var form = new Traffic2RoutingRuleTargetForm(schemes, new[] { "example.com" }, new[] { "198.51.100.10" }, UiThemes.Dark);
+		form.newSchemeButton.Checked = useNewScheme;
+		form.existingSchemeButton.Checked = !useNewScheme;
+		form.UpdateState();
+		return $"ExistingRuleItems={form.existingRuleCombo.Items.Count}|SelectedRuleText={form.existingRuleCombo.Text}|ExistingRuleEnabled={form.existingRuleCombo.Enabled}";
 	}
 
 	private Control CreateSchemeRows()
@@ -415,68 +384,66 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 		{
 			throw new InvalidOperationException("Элементы выбора схемы не созданы.");
 		}
-		ThemedTableLayoutPanel themedTableLayoutPanel = new ThemedTableLayoutPanel
+		ThemedTableLayoutPanel layout = new ThemedTableLayoutPanel
 		{
 			AutoSize = true,
 			Dock = DockStyle.Top,
 			ColumnCount = 2,
 			RowCount = 2
 		};
-		themedTableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180f));
-		themedTableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.Controls.Add(newSchemeButton, 0, 0);
-		themedTableLayoutPanel.Controls.Add(newSchemeNameBox, 1, 0);
-		themedTableLayoutPanel.Controls.Add(existingSchemeButton, 0, 1);
-		themedTableLayoutPanel.Controls.Add(existingSchemeCombo, 1, 1);
-		return themedTableLayoutPanel;
+		layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180f));
+		layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.Controls.Add(newSchemeButton, 0, 0);
+		layout.Controls.Add(newSchemeNameBox, 1, 0);
+		layout.Controls.Add(existingSchemeButton, 0, 1);
+		layout.Controls.Add(existingSchemeCombo, 1, 1);
+		return layout;
 	}
 
 	private Control CreateTargetRows()
 	{
-		ThemedTableLayoutPanel themedTableLayoutPanel = new ThemedTableLayoutPanel
+		ThemedTableLayoutPanel layout = new ThemedTableLayoutPanel
 		{
 			AutoSize = true,
 			Dock = DockStyle.Top,
 			ColumnCount = 4,
 			RowCount = 2
 		};
-		themedTableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190f));
-		themedTableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-		themedTableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-		themedTableLayoutPanel.Controls.Add(newRuleButton, 0, 0);
-		themedTableLayoutPanel.Controls.Add(newRuleNameBox, 1, 0);
-		themedTableLayoutPanel.Controls.Add(new ThemedLabel
+		layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190f));
+		layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+		layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+		layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+		layout.Controls.Add(newRuleButton, 0, 0);
+		layout.Controls.Add(newRuleNameBox, 1, 0);
+		layout.Controls.Add(new ThemedLabel
 		{
 			AutoSize = true,
 			Margin = new Padding(8, 5, 4, 0),
 			Text = "Действие:"
 		}, 2, 0);
-		themedTableLayoutPanel.Controls.Add(actionBox, 3, 0);
-		themedTableLayoutPanel.Controls.Add(existingRuleButton, 0, 1);
-		themedTableLayoutPanel.Controls.Add(existingRuleCombo, 1, 1);
+		layout.Controls.Add(actionBox, 3, 0);
+		layout.Controls.Add(existingRuleButton, 0, 1);
+		layout.Controls.Add(existingRuleCombo, 1, 1);
 		// The existing-rule combo spans the name, label and action columns, because that row has
 		// no action of its own.
-		themedTableLayoutPanel.SetColumnSpan(existingRuleCombo, 3);
-		return themedTableLayoutPanel;
+		layout.SetColumnSpan(existingRuleCombo, 3);
+		return layout;
 	}
 
 	private void UpdateState()
 	{
-		// Read once so the forced switch of the rule radio below cannot change which scheme mode
-		// this pass applies.
-		bool flag = newSchemeButton?.Checked ?? false;
+		bool useNewScheme = newSchemeButton?.Checked ?? false;
 		// A new scheme has no rules yet, so an existing-rule choice is moved back to the new-rule
 		// option before the combo is emptied.
-		if (flag && existingRuleButton.Checked)
+		if (useNewScheme && existingRuleButton.Checked)
 		{
 			newRuleButton.Checked = true;
 		}
-		if (flag)
+		if (useNewScheme)
 		{
 			ClearExistingRuleCombo();
 		}
@@ -492,16 +459,16 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 		ipsListBox.Enabled = ipsCheckBox.Checked;
 		if (newSchemeNameBox != null)
 		{
-			newSchemeNameBox.Enabled = flag;
+			newSchemeNameBox.Enabled = useNewScheme;
 		}
 		if (existingSchemeCombo != null)
 		{
-			existingSchemeCombo.Enabled = (!flag && existingSchemeCombo.Items.Count > 0);
+			existingSchemeCombo.Enabled = !useNewScheme && existingSchemeCombo.Items.Count > 0;
 		}
 		newRuleNameBox.Enabled = newRuleButton.Checked;
 		actionBox.Enabled = newRuleButton.Checked;
-		existingRuleButton.Enabled = (!flag && existingRuleCombo.Items.Count > 0);
-		existingRuleCombo.Enabled = (!flag && existingRuleButton.Checked && existingRuleCombo.Items.Count > 0);
+		existingRuleButton.Enabled = !useNewScheme && existingRuleCombo.Items.Count > 0;
+		existingRuleCombo.Enabled = !useNewScheme && existingRuleButton.Checked && existingRuleCombo.Items.Count > 0;
 		// Group headers are items too, so a header can end up selected; the first real rule is
 		// picked instead so the Add check sees a rule.
 		if (existingRuleButton.Checked && !(existingRuleCombo.SelectedItem is RuleItem))
@@ -510,7 +477,7 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 		}
 		// With a new scheme, an existing rule never counts, because the scheme check passes false
 		// for existingRuleSelected; only a non-blank rule name can enable Add.
-		addButton.Enabled = ((newSchemeButton == null) ? ShouldEnableAddForSelfTest(domainsCheckBox.Checked, ipsCheckBox.Checked, newRuleButton.Checked, newRuleNameBox.Text, existingRuleCombo.SelectedItem is RuleItem) : ShouldEnableAddWithSchemeForSelfTest(domainsCheckBox.Checked, ipsCheckBox.Checked, flag, NewSchemeName, newRuleButton.Checked, newRuleNameBox.Text, existingRuleCombo.SelectedItem is RuleItem));
+		addButton.Enabled = newSchemeButton == null ? ShouldEnableAddForSelfTest(domainsCheckBox.Checked, ipsCheckBox.Checked, newRuleButton.Checked, newRuleNameBox.Text, existingRuleCombo.SelectedItem is RuleItem) : ShouldEnableAddWithSchemeForSelfTest(domainsCheckBox.Checked, ipsCheckBox.Checked, useNewScheme, NewSchemeName, newRuleButton.Checked, newRuleNameBox.Text, existingRuleCombo.SelectedItem is RuleItem);
 	}
 
 	private void UpdateSchemeRules()
@@ -583,7 +550,7 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 
 	private static bool HasSelectableRule(ComboBox combo)
 	{
-		return combo.Items.Cast<object>().Any((object item) => item is RuleItem);
+		return combo.Items.Cast<object>().Any(item => item is RuleItem);
 	}
 
 	/// <summary>
@@ -603,18 +570,17 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 	{
 		// Action match is ordinal and case-sensitive, so a rule whose action is neither "tunnel",
 		// "direct" nor "block" exactly never appears in the combo.
-		List<ExclusionRuleInfo> list = rules.Where((ExclusionRuleInfo rule) => string.Equals(rule.Action, action, StringComparison.Ordinal)).ToList();
+		List<ExclusionRuleInfo> groupRules = rules.Where(rule => string.Equals(rule.Action, action, StringComparison.Ordinal)).ToList();
 		// Empty groups get no header, so the combo has only headers of groups that have rules.
-		if (list.Count != 0)
+		if (groupRules.Count != 0)
 		{
-			// The header is a disabled item and carries no rule ID, which is how the code tells it
-			// apart from a RuleItem.
+			// The header is a disabled item, not a RuleItem, so the RuleItem checks skip it.
 			items.Add(new RuleGroupItem("—————————— " + title + " ——————————"));
-			foreach (ExclusionRuleInfo item in list)
+			foreach (ExclusionRuleInfo rule in groupRules)
 			{
 				// Example: rule 7 "Work" with action "direct" is shown as "[Напрямую] Work" and
 				// returns 7 from SelectedRuleID.
-				items.Add(new RuleItem(item.Id, "[" + title + "] " + item.Name));
+				items.Add(new RuleItem(rule.Id, "[" + title + "] " + rule.Name));
 			}
 		}
 	}
@@ -635,8 +601,8 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 	{
 		// Names are compared ignoring case, so an existing "браузерный отчёт" also blocks the base
 		// name.
-		HashSet<string> hashSet = new HashSet<string>(schemes.Select((RoutingSchemeInfo scheme) => scheme.Name), StringComparer.OrdinalIgnoreCase);
-		if (!hashSet.Contains("Браузерный отчёт"))
+		HashSet<string> existingNames = new HashSet<string>(schemes.Select(scheme => scheme.Name), StringComparer.OrdinalIgnoreCase);
+		if (!existingNames.Contains("Браузерный отчёт"))
 		{
 			return "Браузерный отчёт";
 		}
@@ -644,10 +610,10 @@ internal sealed class Traffic2RoutingRuleTargetForm : ThemedForm
 		// returns "Браузерный отчёт 3"; the loop always ends because the set is finite.
 		for (int counter = 2; ; counter++)
 		{
-			string text = $"{"Браузерный отчёт"} {counter}";
-			if (!hashSet.Contains(text))
+			string candidate = $"Браузерный отчёт {counter}";
+			if (!existingNames.Contains(candidate))
 			{
-				return text;
+				return candidate;
 			}
 		}
 	}
