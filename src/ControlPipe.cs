@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Jalvirio.UI;
 
@@ -10,8 +11,8 @@ namespace Jalvirio.UI;
 /// </summary>
 internal sealed class ControlPipeClient
 {
-    public const string DefaultPipeName = "JalvirioControl";
-    public const string FullPipeName = @"\\.\pipe\JalvirioControl";
+    public const string DefaultPipeName = AppVersion.ControlPipeShortName;
+    public const string FullPipeName = AppVersion.ControlPipeName;
 
     private readonly string pipeName;
     private readonly SemaphoreSlim sendLock = new(1, 1);
@@ -167,8 +168,8 @@ internal sealed class ControlPipeClient
     }
 
     /// <summary>
-    /// Only Identifier and Enabled are copied, so Value stays empty and is left out of the JSON by
-    /// its WhenWritingDefault attribute.
+    /// Only Identifier and Enabled are copied, so Value stays empty; WhenWritingDefault leaves out
+    /// only null, so it still goes out as "value":"".
     /// </summary>
     private static RuleValueInfo BuildClientManagedValueRequest(RuleValueInfo value)
     {
@@ -399,8 +400,8 @@ internal sealed class ControlPipeClient
     }
 
     /// <summary>
-    /// Lists the state-changing commands whose start and finish are always logged; read-only
-    /// queries are logged only on failure.
+    /// Lists the commands whose start and finish are always logged; any other command is logged
+    /// only when it fails or returns error text.
     /// </summary>
     private static bool ShouldLogCommand(string command)
     {
@@ -428,162 +429,162 @@ internal sealed class ControlPipeClient
 /// </summary>
 internal sealed class ControlResponse
 {
-    [System.Text.Json.Serialization.JsonPropertyName("success")]
+    [JsonPropertyName("success")]
     public bool Success { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("code")]
-    public string Code { get; init; } = "";
+    [JsonPropertyName("code")]
+    public string Code { get; init; } = ControlResponseCodes.Unknown;
 
-    [System.Text.Json.Serialization.JsonPropertyName("state")]
+    [JsonPropertyName("state")]
     public string State { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("operation")]
+    [JsonPropertyName("operation")]
     public string Operation { get; init; } = "none";
 
-    [System.Text.Json.Serialization.JsonPropertyName("error")]
+    [JsonPropertyName("error")]
     public string Error { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("closeReason")]
+    [JsonPropertyName("closeReason")]
     public string CloseReason { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("unresolvedRuleDomains")]
+    [JsonPropertyName("unresolvedRuleDomains")]
     public List<string> UnresolvedRuleDomains { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("preserveBlockingRulesOnExit")]
+    [JsonPropertyName("preserveBlockingRulesOnExit")]
     public bool PreserveBlockingRulesOnExit { get; init; } = true;
 
-    [System.Text.Json.Serialization.JsonPropertyName("data")]
+    [JsonPropertyName("data")]
     public Dictionary<string, string>? Data { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("rows")]
+    [JsonPropertyName("rows")]
     public List<ControlTableRow>? Rows { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("routingSchemes")]
+    [JsonPropertyName("routingSchemes")]
     public List<RoutingSchemeInfo>? RoutingSchemes { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("refreshDomainIPsOnRuleChange")]
+    [JsonPropertyName("refreshDomainIPsOnRuleChange")]
     public bool RefreshDomainIPsOnRuleChange { get; init; }
 }
 
 internal sealed class RoutingSchemeInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    [JsonPropertyName("id")]
     public string Id { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    [JsonPropertyName("name")]
     public string Name { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("active")]
+    [JsonPropertyName("active")]
     public bool Active { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("system")]
+    [JsonPropertyName("system")]
     public bool System { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("lockedName")]
+    [JsonPropertyName("lockedName")]
     public bool LockedName { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("readOnly")]
+    [JsonPropertyName("readOnly")]
     public bool ReadOnly { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("managedApplicationRules")]
+    [JsonPropertyName("managedApplicationRules")]
     public bool ManagedApplicationRules { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("createdAt")]
+    [JsonPropertyName("createdAt")]
     public string CreatedAt { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("updatedAt")]
+    [JsonPropertyName("updatedAt")]
     public string UpdatedAt { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("ruleActionOrder")]
+    [JsonPropertyName("ruleActionOrder")]
     public List<string> RuleActionOrder { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("rules")]
+    [JsonPropertyName("rules")]
     public List<ExclusionRuleInfo> Rules { get; init; } = [];
 }
 
 internal sealed class ControlTableRow
 {
-    [System.Text.Json.Serialization.JsonPropertyName("values")]
+    [JsonPropertyName("values")]
     public List<string> Values { get; init; } = [];
 }
 
 internal sealed class ServerInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    [JsonPropertyName("id")]
     public int Id { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    [JsonPropertyName("name")]
     public string Name { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("acronym")]
+    [JsonPropertyName("acronym")]
     public string Acronym { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("host")]
+    [JsonPropertyName("host")]
     public string Host { get; init; } = string.Empty;
 
     /// <summary>
     /// Defaults apply to new entries and to replies that leave these fields out.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("port")]
+    [JsonPropertyName("port")]
     public int Port { get; init; } = 22;
 
-    [System.Text.Json.Serialization.JsonPropertyName("user")]
+    [JsonPropertyName("user")]
     public string User { get; init; } = "root";
 
-    [System.Text.Json.Serialization.JsonPropertyName("prepared")]
+    [JsonPropertyName("prepared")]
     public bool Prepared { get; init; }
 }
 
 internal sealed class ExclusionRuleInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    [JsonPropertyName("id")]
     public int Id { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("siteRuleID")]
+    [JsonPropertyName("siteRuleID")]
     public long SiteRuleId { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    [JsonPropertyName("name")]
     public string Name { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("alwaysEnabled")]
+    [JsonPropertyName("alwaysEnabled")]
     public bool AlwaysEnabled { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("enabled")]
+    [JsonPropertyName("enabled")]
     public bool Enabled { get; init; }
 
-    [System.Text.Json.Serialization.JsonPropertyName("programs")]
+    [JsonPropertyName("programs")]
     public List<string> Programs { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("domains")]
+    [JsonPropertyName("domains")]
     public List<RuleValueInfo> Domains { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("ips")]
+    [JsonPropertyName("ips")]
     public List<RuleValueInfo> IPs { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("protocols")]
+    [JsonPropertyName("protocols")]
     public List<string> Protocols { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("ports")]
+    [JsonPropertyName("ports")]
     public List<int> Ports { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("action")]
+    [JsonPropertyName("action")]
     public string Action { get; init; } = "tunnel";
 }
 
 internal sealed class RuleValueInfo
 {
-    [System.Text.Json.Serialization.JsonPropertyName("enabled")]
+    [JsonPropertyName("enabled")]
     public bool Enabled { get; init; }
 
     /// <summary>
-    /// Left out of the JSON when empty, so a value without an identifier carries no "identifier"
-    /// key.
+    /// Left out of the JSON only when null; an empty identifier still goes out as
+    /// "identifier":"".
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("identifier")]
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
+    [JsonPropertyName("identifier")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public string Identifier { get; init; } = string.Empty;
 
-    [System.Text.Json.Serialization.JsonPropertyName("value")]
-    [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
+    [JsonPropertyName("value")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public string Value { get; init; } = string.Empty;
 }
