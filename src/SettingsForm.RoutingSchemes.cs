@@ -50,7 +50,7 @@ internal sealed partial class SettingsForm : ThemedForm
         List<ThemedTableRow> rows = new List<ThemedTableRow>();
         foreach (RoutingSchemeInfo scheme in routingSchemes)
         {
-            (int domains, int ips) = CountRoutingSchemeRules(scheme.Rules);
+            (int domains, int ips) = CountRoutingSchemeValues(scheme.Rules);
             rows.Add(new ThemedTableRow
             {
                 Values = new[]
@@ -71,7 +71,7 @@ internal sealed partial class SettingsForm : ThemedForm
         UpdateRoutingSchemeButtons();
     }
 
-    private static (int Domains, int Ips) CountRoutingSchemeRules(IReadOnlyList<ExclusionRuleInfo> rules)
+    private static (int Domains, int Ips) CountRoutingSchemeValues(IReadOnlyList<ExclusionRuleInfo> rules)
     {
         return (
             rules.Sum(rule => rule.Domains.Count),
@@ -235,16 +235,16 @@ internal sealed partial class SettingsForm : ThemedForm
                     Enabled = values[1].Equals("включено", StringComparison.OrdinalIgnoreCase),
                     Name = values[2],
                     Programs = SplitRuleValues(values[3]),
-                    Domains = Enumerable.ToList(Enumerable.Select(SplitRuleValues(values[4]), value => new RuleValueInfo
+                    Domains = SplitRuleValues(values[4]).Select(value => new RuleValueInfo
                     {
                         Value = value,
                         Enabled = true,
-                    })),
-                    IPs = Enumerable.ToList(Enumerable.Select(SplitRuleValues(values[5]), value => new RuleValueInfo
+                    }).ToList(),
+                    IPs = SplitRuleValues(values[5]).Select(value => new RuleValueInfo
                     {
                         Value = value,
                         Enabled = true,
-                    })),
+                    }).ToList(),
                     Protocols = SplitRuleValues(values[6]),
                     Ports = SplitRulePorts(values[7]),
                     Action = values[8],
@@ -269,11 +269,11 @@ internal sealed partial class SettingsForm : ThemedForm
             AlwaysEnabled = rule.AlwaysEnabled,
             Enabled = rule.Enabled,
             Name = rule.Name,
-            Programs = Enumerable.ToList(rule.Programs),
+            Programs = rule.Programs.ToList(),
             Domains = CopyRuleValues(rule.Domains),
             IPs = CopyRuleValues(rule.IPs),
-            Protocols = Enumerable.ToList(rule.Protocols),
-            Ports = Enumerable.ToList(rule.Ports),
+            Protocols = rule.Protocols.ToList(),
+            Ports = rule.Ports.ToList(),
             Action = rule.Action,
         };
     }
@@ -285,12 +285,12 @@ internal sealed partial class SettingsForm : ThemedForm
 
     internal static List<RuleValueInfo> CopyRuleValuesForSelfTest(IReadOnlyList<RuleValueInfo> values)
     {
-        return Enumerable.ToList(Enumerable.Select(values, value => new RuleValueInfo
+        return values.Select(value => new RuleValueInfo
         {
             Identifier = value.Identifier,
             Value = value.Value,
             Enabled = value.Enabled,
-        }));
+        }).ToList();
     }
 
     /// <summary>
@@ -303,7 +303,7 @@ internal sealed partial class SettingsForm : ThemedForm
         IReadOnlyList<string> domains)
     {
         List<RuleValueInfo> copiedDomains = CopyRuleValues(rule.Domains);
-        HashSet<string> seen = new HashSet<string>(Enumerable.Select(copiedDomains, value => value.Value), StringComparer.OrdinalIgnoreCase);
+        HashSet<string> seen = new HashSet<string>(copiedDomains.Select(value => value.Value), StringComparer.OrdinalIgnoreCase);
         foreach (string domain in domains)
         {
             if (seen.Add(domain))
@@ -319,11 +319,11 @@ internal sealed partial class SettingsForm : ThemedForm
             AlwaysEnabled = rule.AlwaysEnabled,
             Enabled = rule.Enabled,
             Name = rule.Name,
-            Programs = Enumerable.ToList(rule.Programs),
+            Programs = rule.Programs.ToList(),
             Domains = copiedDomains,
             IPs = CopyRuleValues(rule.IPs),
-            Protocols = Enumerable.ToList(rule.Protocols),
-            Ports = Enumerable.ToList(rule.Ports),
+            Protocols = rule.Protocols.ToList(),
+            Ports = rule.Ports.ToList(),
             Action = rule.Action,
         };
     }
@@ -335,7 +335,7 @@ internal sealed partial class SettingsForm : ThemedForm
     {
         List<RuleValueInfo> copiedDomains = CopyRuleValues(rule.Domains);
         HashSet<string> seenDomains = new HashSet<string>(
-            Enumerable.Select(copiedDomains, value => value.Value),
+            copiedDomains.Select(value => value.Value),
             StringComparer.OrdinalIgnoreCase);
         foreach (string domain in domains)
         {
@@ -347,7 +347,7 @@ internal sealed partial class SettingsForm : ThemedForm
 
         List<RuleValueInfo> copiedIPs = CopyRuleValues(rule.IPs);
         HashSet<string> seenIPs = new HashSet<string>(
-            Enumerable.Select(copiedIPs, value => value.Value),
+            copiedIPs.Select(value => value.Value),
             StringComparer.OrdinalIgnoreCase);
         foreach (string ip in ips)
         {
@@ -364,11 +364,11 @@ internal sealed partial class SettingsForm : ThemedForm
             AlwaysEnabled = rule.AlwaysEnabled,
             Enabled = rule.Enabled,
             Name = rule.Name,
-            Programs = Enumerable.ToList(rule.Programs),
+            Programs = rule.Programs.ToList(),
             Domains = copiedDomains,
             IPs = copiedIPs,
-            Protocols = Enumerable.ToList(rule.Protocols),
-            Ports = Enumerable.ToList(rule.Ports),
+            Protocols = rule.Protocols.ToList(),
+            Ports = rule.Ports.ToList(),
             Action = rule.Action,
         };
     }
@@ -424,7 +424,7 @@ internal sealed partial class SettingsForm : ThemedForm
     private static string BuildDNSProxyTunnelRuleName(IReadOnlyList<ExclusionRuleInfo> rules)
     {
         const string prefix = "DNS proxy tunnel";
-        HashSet<string> names = new HashSet<string>(Enumerable.Select(rules, rule => rule.Name), StringComparer.OrdinalIgnoreCase);
+        HashSet<string> names = new HashSet<string>(rules.Select(rule => rule.Name), StringComparer.OrdinalIgnoreCase);
         if (!names.Contains(prefix))
         {
             return prefix;
@@ -446,10 +446,7 @@ internal sealed partial class SettingsForm : ThemedForm
     /// </summary>
     internal static List<int> SplitRulePorts(string value)
     {
-        return Enumerable.ToList(Enumerable.Where(Enumerable.Select(SplitRuleValues(value), item =>
-        {
-            return int.TryParse(item, out int port) ? port : 0;
-        }), port => port > 0));
+        return SplitRuleValues(value).Select(item => int.TryParse(item, out int port) ? port : 0).Where(port => port > 0).ToList();
     }
 
     private ExclusionRuleInfo SelectedExclusionRule()
@@ -465,12 +462,12 @@ internal sealed partial class SettingsForm : ThemedForm
             return new List<ExclusionRuleInfo>();
         }
 
-        return Enumerable.ToList(Enumerable.Cast<ExclusionRuleInfo>(Enumerable.Where(Enumerable.Select(selectedList.SelectedRows, row => row.Tag as ExclusionRuleInfo), rule => rule != null)));
+        return selectedList.SelectedRows.Select(row => row.Tag).OfType<ExclusionRuleInfo>().ToList();
     }
 
-    private List<ExclusionRuleInfo> SelectedExclusionRulesForAction(string action)
+    private List<ExclusionRuleInfo> ExclusionRulesForAction(string action)
     {
-        return Enumerable.ToList(Enumerable.Where(exclusionRules, rule => string.Equals(rule.Action, action, StringComparison.Ordinal)));
+        return exclusionRules.Where(rule => string.Equals(rule.Action, action, StringComparison.Ordinal)).ToList();
     }
 
     private IReadOnlyList<ThemedTable> ExclusionRuleLists()
@@ -496,7 +493,7 @@ internal sealed partial class SettingsForm : ThemedForm
     private ThemedTable SelectedExclusionRulesList()
     {
         // Returns the first of tunnel, direct, block that has selected rows, or null if none has.
-        return Enumerable.FirstOrDefault(ExclusionRuleLists(), list => list.SelectedRows.Count > 0);
+        return ExclusionRuleLists().FirstOrDefault(list => list.SelectedRows.Count > 0);
     }
 
     /// <summary>
@@ -561,15 +558,15 @@ internal sealed partial class SettingsForm : ThemedForm
         // With managed application rules, a selection holding any rule with a nonzero SiteRuleId
         // cannot be deleted, edited or moved. An empty selection passes All, so the row-count
         // checks below must gate these buttons.
-        bool canDeleteSelection =
+        bool canChangeSelection =
             canModify &&
             (!managedApplicationRules ||
-             Enumerable.All(selectedListRules, rule => rule.SiteRuleId == 0));
+             selectedListRules.All(rule => rule.SiteRuleId == 0));
         // Disable is refused as soon as one selected rule is AlwaysEnabled, while enable is not
         // restricted by that flag.
         bool canDisableSelection =
             canModify &&
-            Enumerable.All(selectedListRules, rule => !rule.AlwaysEnabled);
+            selectedListRules.All(rule => !rule.AlwaysEnabled);
         foreach (ThemedButton button in exclusionRuleActionButtons)
         {
             string[] parts = (button.Tag?.ToString() ?? string.Empty).Split(':');
@@ -586,14 +583,14 @@ internal sealed partial class SettingsForm : ThemedForm
                 "enable" => rowContext && canModify && ShouldEnableSetExclusionRuleStateForSelfTest(busy, selectedIndices.Count),
                 "disable" => rowContext && canDisableSelection && ShouldEnableSetExclusionRuleStateForSelfTest(busy, selectedIndices.Count),
                 "open" => rowContext && !busy && selectedIndices.Count == 1,
-                "edit" => rowContext && canDeleteSelection && !busy && ShouldEnableEditExclusionRuleForSelfTest(selectedIndices.Count),
-                "delete" => rowContext && canDeleteSelection && ShouldEnableExclusionRuleActionForSelfTest(busy, selectedIndices.Count),
-                "up" => rowContext && canDeleteSelection && !busy && ShouldEnableMoveExclusionRuleUpForSelfTest(
+                "edit" => rowContext && canChangeSelection && !busy && ShouldEnableEditExclusionRuleForSelfTest(selectedIndices.Count),
+                "delete" => rowContext && canChangeSelection && ShouldEnableExclusionRuleActionForSelfTest(busy, selectedIndices.Count),
+                "up" => rowContext && canChangeSelection && !busy && ShouldEnableMoveExclusionRuleUpForSelfTest(
                     selectedIndices,
-                    SelectedExclusionRulesForAction(action).Count),
-                "down" => rowContext && canDeleteSelection && !busy && ShouldEnableMoveExclusionRuleDownForSelfTest(
+                    ExclusionRulesForAction(action).Count),
+                "down" => rowContext && canChangeSelection && !busy && ShouldEnableMoveExclusionRuleDownForSelfTest(
                     selectedIndices,
-                    SelectedExclusionRulesForAction(action).Count),
+                    ExclusionRulesForAction(action).Count),
                 "refresh-site" => canModify,
                 _ => false,
             };
@@ -630,7 +627,7 @@ internal sealed partial class SettingsForm : ThemedForm
         bool busy = exclusionRulesBusyDepth > 0;
         createRoutingSchemeButton.Enabled = !busy;
         // Only an inactive scheme can be activated. Rename needs a scheme that is neither
-        // name-locked nor read-only. Delete also refuses system and active schemes. The editor
+        // name-locked nor read-only. Delete needs one that is neither system, active nor read-only. The editor
         // button stays available for read-only schemes and only changes its text.
         activateRoutingSchemeButton.Enabled = ShouldEnableRoutingSchemeActionForSelfTest(busy, selected != null, selected != null && !selected.Active);
         renameRoutingSchemeButton.Enabled = ShouldEnableRoutingSchemeActionForSelfTest(busy, selected != null, selected != null && !selected.LockedName && !selected.ReadOnly);
@@ -658,7 +655,7 @@ internal sealed partial class SettingsForm : ThemedForm
         ApplyExclusionActionOrderFromScheme(selected);
         // Works on a list copy, so reordering does not reorder selected.Rules itself. The rule
         // objects themselves are shared with the scheme.
-        exclusionRules = Enumerable.ToList(selected.Rules);
+        exclusionRules = selected.Rules.ToList();
         FillExclusionRulesList();
         string tabText = string.IsNullOrWhiteSpace(selected.Name) ? "Схема" : selected.Name;
         // The editor tab is created on first open and reused afterwards, being renamed and
