@@ -37,8 +37,9 @@ namespace Jalvirio.UI
                 return;
             }
 
-            // Nothing is open for editing, so the active scheme is used. If no scheme is active,
-            // this is null and the rule list below ends up empty.
+            // With nothing open for editing the active scheme is used; otherwise the edited scheme
+            // is looked up again by Id. If none matches, this is null and the rule list below ends
+            // up empty.
             editingRoutingScheme = editingRoutingScheme == null
                 ? routingSchemes.FirstOrDefault(scheme => scheme.Active)
                 : routingSchemes.FirstOrDefault(scheme => scheme.Id == editingRoutingScheme.Id);
@@ -68,7 +69,7 @@ namespace Jalvirio.UI
             routingTabs.SelectedIndex = 0;
         }
 
-        private string PromptForRoutingSchemeName(string value, string title)
+        private string PromptForRoutingSchemeName(string initialName, string title)
         {
             using var form = new Form
             {
@@ -80,7 +81,7 @@ namespace Jalvirio.UI
                 MinimizeBox = false,
                 MaximizeBox = false
             };
-            var textBox = new ThemedTextBox { Left = 12, Top = 12, Width = 320, Text = value };
+            var textBox = new ThemedTextBox { Left = 12, Top = 12, Width = 320, Text = initialName };
             var okButton = new ThemedButton { Text = "OK", Left = 176, Width = 75, Top = 48, DialogResult = DialogResult.OK };
             var cancelButton = new ThemedButton { Text = "Отмена", Left = 257, Width = 75, Top = 48, DialogResult = DialogResult.Cancel };
             form.Controls.Add(textBox);
@@ -327,9 +328,9 @@ namespace Jalvirio.UI
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Information);
             }
-            catch (Exception ex)
+            catch (Exception exception)
             {
-                ThemedMessageBox.Show(this, ex.Message, "Обновление правил с сайта", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                ThemedMessageBox.Show(this, exception.Message, "Обновление правил с сайта", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
             {
@@ -362,8 +363,8 @@ namespace Jalvirio.UI
             }
 
             var message = BuildDeleteExclusionRulesConfirmationForSelfTest(selectedRules.Select(rule => rule.Name).ToList());
-            var response = ThemedMessageBox.Show(this, message, ExclusionsTabTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (response != DialogResult.Yes)
+            var answer = ThemedMessageBox.Show(this, message, ExclusionsTabTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            if (answer != DialogResult.Yes)
             {
                 return;
             }
@@ -390,7 +391,7 @@ namespace Jalvirio.UI
 
             // Moves work only inside one action's list. Rules with other actions keep their places
             // and are merged back and sorted afterwards.
-            var rules = SelectedExclusionRulesForAction(action);
+            var rules = ExclusionRulesForAction(action);
             var selectedIndexes = rules
                 .Select((rule, index) => (Rule: rule, Index: index))
                 .Where(item => selectedIds.Contains(item.Rule.Id))

@@ -21,8 +21,8 @@ sealed partial class SettingsForm
 
     private void ApplyWindowTitleTheme(UiThemePalette palette)
     {
-        // Without a handle there is no window frame to theme. Callers rely on
-        // RecreateWindowFrameAfterThemeChange to apply the palette again once a handle exists.
+        // Without a handle there is no window frame to theme. The HandleCreated handler set in the
+        // constructor applies the palette again once a handle exists.
         if (!IsHandleCreated)
         {
             return;
@@ -38,19 +38,18 @@ sealed partial class SettingsForm
             ref immersiveDarkMode,
             sizeof(int));
 
-        // The same flag is also written under attribute 19, as the constant's name says. Both
+        // The same flag is also written under attribute 19, the older id of that attribute. Both
         // calls ignore their result, so an attribute the system rejects leaves the other one in
         // effect.
-        const int legacyImmersiveDarkMode = 19;
+        const int legacyImmersiveDarkModeAttribute = 19;
         _ = NativeMethods.DwmSetWindowAttribute(
             Handle,
-            legacyImmersiveDarkMode,
+            legacyImmersiveDarkModeAttribute,
             ref immersiveDarkMode,
             sizeof(int));
 
-        // The frame is flushed, re-positioned with an empty size, and then redrawn. This makes the
-        // title bar show the new colours without a resize; the numeric flag sets are passed as
-        // they stand.
+        // The frame is flushed, told that it changed (flags 55 keep its size, place and z-order),
+        // and then redrawn. This makes the title bar show the new colours without a resize.
         _ = NativeMethods.DwmFlush();
         _ = NativeMethods.SetWindowPos(
             Handle,
@@ -151,9 +150,9 @@ sealed partial class SettingsForm
             Dock = DockStyle.Fill
         };
 
-        var schemes = new TabPage("Схемы маршрутизации");
-        schemes.Controls.Add(CreateRoutingSchemesPanel());
-        routingTabs.TabPages.Add(schemes);
+        var schemesTab = new TabPage("Схемы маршрутизации");
+        schemesTab.Controls.Add(CreateRoutingSchemesPanel());
+        routingTabs.TabPages.Add(schemesTab);
         return routingTabs;
     }
 
@@ -170,14 +169,14 @@ sealed partial class SettingsForm
         panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-        var selectionRow = new ThemedTableLayoutPanel
+        var buttonRow = new ThemedTableLayoutPanel
         {
             AutoSize = true,
             ColumnCount = 2,
             Dock = DockStyle.Top
         };
-        selectionRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        selectionRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        buttonRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        buttonRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
 
         var leftActions = new ThemedFlowLayoutPanel
         {
@@ -201,9 +200,9 @@ sealed partial class SettingsForm
         schemeActions.Controls.Add(editRoutingSchemeButton);
         schemeActions.Controls.Add(deleteRoutingSchemeButton);
 
-        selectionRow.Controls.Add(leftActions, 0, 0);
-        selectionRow.Controls.Add(schemeActions, 1, 0);
-        panel.Controls.Add(selectionRow, 0, 0);
+        buttonRow.Controls.Add(leftActions, 0, 0);
+        buttonRow.Controls.Add(schemeActions, 1, 0);
+        panel.Controls.Add(buttonRow, 0, 0);
         panel.Controls.Add(routingSchemesList, 0, 1);
         return panel;
     }
@@ -330,7 +329,7 @@ sealed partial class SettingsForm
             // is not a number.
             var separatorIndex = buttonSpec.LastIndexOf(':');
             var buttonText = buttonSpec[..separatorIndex];
-            var buttonWidth = int.Parse(buttonSpec[(separatorIndex + 1)..], global::System.Globalization.CultureInfo.InvariantCulture);
+            var buttonWidth = int.Parse(buttonSpec[(separatorIndex + 1)..], System.Globalization.CultureInfo.InvariantCulture);
             // The visible caption selects the command. A caption not listed maps to an empty
             // command, and its button does nothing when clicked.
             var command = buttonText switch
@@ -446,7 +445,7 @@ sealed partial class SettingsForm
             return true;
         }
 
-        return currentChecked && mouseUpInside ? false : currentChecked;
+        return currentChecked && !mouseUpInside;
     }
 
     private static bool ShouldSaveExclusionSectionOrderOnEditingChange(bool wasEditing, bool enabled, bool orderDirty)
@@ -490,7 +489,7 @@ sealed partial class SettingsForm
         // its outline is removed and its panel shown again.
         FinishExclusionSectionDrag();
         draggedExclusionSectionAction = action;
-        draggedExclusionSectionHeader = dragSource;
+        draggedExclusionSectionSource = dragSource;
         draggedExclusionSectionPanel = FindExclusionSectionPanel(dragSource);
         draggedExclusionSectionGrid = listsGrid;
         draggedExclusionSectionStartScreenX = startScreenX;
@@ -559,9 +558,9 @@ sealed partial class SettingsForm
         {
             // The drag state is read before FinishExclusionSectionDrag clears it. This lets the
             // releasing button-up be swallowed even when it lands outside a group.
-            var draggingContents = draggedExclusionSectionAction is not null;
+            var wasDragging = draggedExclusionSectionAction is not null;
             FinishExclusionSectionDrag();
-            return hit is not null || draggingContents;
+            return hit is not null || wasDragging;
         }
 
         return hit is not null;
@@ -608,8 +607,8 @@ sealed partial class SettingsForm
         var wasEditing = exclusionSectionOrderEditing;
         exclusionSectionOrderEditing = enabled;
         exclusionRulesOrderButton.Checked = enabled;
-        // An active drag is ended before the state changes, so a hidden panel is shown again and
-        // mouse capture is released.
+        // Switching editing off ends an active drag, so a hidden panel is shown again and mouse
+        // capture is released.
         if (!exclusionSectionOrderEditing)
         {
             FinishExclusionSectionDrag();
@@ -638,8 +637,8 @@ sealed partial class SettingsForm
     {
         if (exclusionSectionOrderEditing)
         {
-            // One filter instance is reused. Adding it each time editing turns on relies on the
-            // off path removing it first.
+            // ??= keeps the registered filter while editing stays on. Adding it each time editing
+            // turns on relies on the off path removing it first.
             exclusionSectionMouseFilter ??= new ExclusionSectionMouseFilter(this);
             Application.AddMessageFilter(exclusionSectionMouseFilter);
         }
@@ -791,7 +790,7 @@ sealed partial class SettingsForm
         draggedExclusionSectionOutline = new ExclusionSectionDragOutline(
             draggedExclusionSectionAction,
             ExclusionSectionTitle(draggedExclusionSectionAction),
-            GetExclusionSectionHeaderHeight(draggedExclusionSectionPanel, draggedExclusionSectionHeader))
+            GetExclusionSectionHeaderHeight(draggedExclusionSectionPanel, draggedExclusionSectionSource))
         {
             Bounds = draggedExclusionSectionStartBounds
         };
@@ -834,8 +833,8 @@ sealed partial class SettingsForm
         var panelHeaderHeight = panel is ExclusionRuleGroupPanel sectionPanel && sectionPanel.Header is not null
             ? sectionPanel.Header.Height
             : 28;
-        // A drag source without a height falls back to the group header's height, or 28 when the
-        // panel has no header.
+        // The result is the group header's height, or 28 when the panel has no header; the drag
+        // source height is not used.
         return ResolveExclusionSectionDragHeaderHeight(dragSource?.Height ?? panelHeaderHeight, panelHeaderHeight);
     }
 
@@ -845,9 +844,9 @@ sealed partial class SettingsForm
     /// </summary>
     private void FinishExclusionSectionDrag()
     {
-        if (draggedExclusionSectionHeader is not null)
+        if (draggedExclusionSectionSource is not null)
         {
-            draggedExclusionSectionHeader.Capture = false;
+            draggedExclusionSectionSource.Capture = false;
         }
 
         if (draggedExclusionSectionPanel is not null)
@@ -873,7 +872,7 @@ sealed partial class SettingsForm
         draggedExclusionSectionPanel = null;
         draggedExclusionSectionGrid = null;
         draggedExclusionSectionAction = null;
-        draggedExclusionSectionHeader = null;
+        draggedExclusionSectionSource = null;
         draggedExclusionSectionStartScreenX = 0;
         draggedExclusionSectionStartBounds = Rectangle.Empty;
     }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Windows.Forms;
 
 namespace Jalvirio.UI;
@@ -283,7 +282,7 @@ internal sealed partial class SettingsForm : ThemedForm
         }
 
         checkBox.Enabled = false;
-        // The old value is kept so that, if saving or changing the startup entry fails, both the
+        // The old value is kept so that, if saving or applying the saved value fails, both the
         // stored preference and the checkbox can be restored.
         UiPreferences preferences = UiPreferencesStore.Load();
         bool previousValue = read(preferences);
@@ -447,11 +446,11 @@ internal sealed partial class SettingsForm : ThemedForm
             ControlResponse response = await controlClient.GetServersAsync(timeout.Token);
             currentTunnelState = response.State;
             List<ThemedTableRow> rows = [];
-            // The combo is cleared before the response is read; if a row fails to convert it is
+            // The combo is cleared before the rows are read; if a row fails to convert it is
             // skipped, and the combo ends up holding only the rows that did convert.
             serversCombo.Items.Clear();
-            int selectedServer = CurrentServerID(response);
-            currentServerID = selectedServer;
+            int activeServerID = CurrentServerID(response);
+            currentServerID = activeServerID;
             if (response.Rows is not null)
             {
                 foreach (ControlTableRow row in response.Rows)
@@ -464,7 +463,7 @@ internal sealed partial class SettingsForm : ThemedForm
 
                     serversCombo.Items.Add(server);
                     rows.Add(new ThemedTableRow { Values = server.Values, Tag = server });
-                    if (server.Id == selectedServer)
+                    if (server.Id == activeServerID)
                     {
                         serversCombo.SelectedItem = server;
                     }
@@ -586,9 +585,9 @@ internal sealed partial class SettingsForm : ThemedForm
 
     private int CurrentSelectedServerID()
     {
-        return serversCombo.SelectedItem is not ServerListItem server
-            ? 0
-            : server.Id;
+        return serversCombo.SelectedItem is ServerListItem server
+            ? server.Id
+            : 0;
     }
 
     /// <summary>
@@ -732,8 +731,8 @@ internal sealed partial class SettingsForm : ThemedForm
             return;
         }
 
-        // Deletion is confirmed first; whether it succeeds or fails, the list is reloaded
-        // afterwards.
+        // Deletion is confirmed first; whether the service accepts or refuses it, the list is
+        // reloaded afterwards.
         if (ThemedMessageBox.Show(this, "Удалить сервер " + server.DisplayName + "?", "Серверы", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
         {
             return;

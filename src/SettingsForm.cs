@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using Jalvirio.Shared;
 
 namespace Jalvirio.UI;
@@ -17,10 +16,10 @@ internal sealed partial class SettingsForm : ThemedForm
     private readonly ThemedComboBox uiThemeCombo;
     private readonly ThemedTextBox licenseComputerIDBox;
     private readonly ThemedButton licenseComputerIDCopyButton;
-    private readonly System.Windows.Forms.Label licenseComputerIDCopiedLabel;
+    private readonly Label licenseComputerIDCopiedLabel;
     private readonly System.Windows.Forms.Timer licenseComputerIDCopiedTimer;
     private readonly ThemedTextBox licenseKeyBox;
-    private readonly System.Windows.Forms.Label licenseStatusLabel;
+    private readonly Label licenseStatusLabel;
     private readonly ThemedButton licenseRefreshButton;
     private readonly ThemedButton licenseSaveButton;
     private bool windowFrameRecreatePending;
@@ -66,7 +65,7 @@ internal sealed partial class SettingsForm : ThemedForm
     private string currentTunnelState = string.Empty;
     private TableLayoutPanel? exclusionRuleGroupsGrid;
     private string? draggedExclusionSectionAction;
-    private Control? draggedExclusionSectionHeader;
+    private Control? draggedExclusionSectionSource;
     private Control? draggedExclusionSectionPanel;
     private TableLayoutPanel? draggedExclusionSectionGrid;
     private ExclusionSectionDragOutline? draggedExclusionSectionOutline;
@@ -165,8 +164,8 @@ internal sealed partial class SettingsForm : ThemedForm
     {
         this.controlClient = controlClient;
         serviceClient = new ServiceCommandClient();
-        // Polls general settings every 1.5 s. The refreshingGeneralSettings flag lets overlapping
-        // ticks be handled.
+        // Polls general settings every 1.5 s. The refreshingGeneralSettings flag makes a tick that
+        // comes while a refresh still runs do nothing.
         generalSettingsRefreshTimer = new System.Windows.Forms.Timer { Interval = 1500 };
         // ConfigureAwait(true) keeps the continuation on the UI thread, where the controls must be
         // touched.
